@@ -92,7 +92,9 @@ namespace Calnevo.Hydro.Setup
         private static string InstallElevated(string folder)
         {
             var resultPath = Path.Combine(Path.GetTempPath(), "CalnevoHydro-" + Guid.NewGuid().ToString("N") + ".txt");
-            var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--elevated-install \"" + folder + "\" \"" + resultPath + "\"")
+            // A trailing backslash would escape the closing quote, so it is doubled.
+            var quotedFolder = "\"" + (folder.EndsWith("\\") ? folder + "\\" : folder) + "\"";
+            var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--elevated-install " + quotedFolder + " \"" + resultPath + "\"")
             {
                 Verb = "runas",
                 UseShellExecute = true
