@@ -44,10 +44,12 @@ namespace Calnevo.Hydro.Setup
             ApplyTexts();
         }
 
+        /// <summary>
+        /// The window starts in the ready state, so only the sample folder is filled in.
+        /// </summary>
         public void SetPreviewState()
         {
             FolderBox.Text = SampleFolder;
-            ApplyTexts();
         }
 
         public void SetSuccessPreviewState()
